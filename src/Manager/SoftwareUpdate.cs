@@ -1,0 +1,368 @@
+using RalviVan.Wrapper.JsonClassSupport;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Xml;
+
+namespace RalviVan.Wrapper.Manager
+{
+    public class SoftwareUpdate
+    {
+        private static SoftwareUpdate instance;
+
+        private string downloadNewVersionURL;
+        private int downloadNewVersionSize;
+        private bool ToAbortDownload;
+
+        private dynamic PayloadDownloadProgress;
+        private SoftwareUpdate() { }
+
+        public static SoftwareUpdate GetInstance()
+        {
+            if (instance == null)
+            {
+                instance = new SoftwareUpdate();
+            }
+            return instance;
+        }
+
+        public void CheckUpdate()
+        {
+            var data = new JsonClassSupport.SoftwareUpdate();
+
+            try
+            {
+                XmlDocument appCast = new XmlDocument();
+                appCast.Load(Constants.SoftwareUpdate_AppCastURL);
+
+                var XmlNode_Item_RSS_Enclosure_Attributes = appCast.SelectSingleNode("/rss").SelectSingleNode("channel").SelectSingleNode("item").SelectSingleNode("enclosure").Attributes;
+
+                data.AvailableVersion = XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("sparkle:version").Value;
+                downloadNewVersionURL = XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("url").Value;
+                downloadNewVersionSize = int.Parse(XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("length").Value);
+                UpdateDatabaseSettings(data.AvailableVersion);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public void CheckUpdate(ref QueryCallback result)
+        {
+            var data = new JsonClassSupport.SoftwareUpdate();
+
+            try
+            {
+                XmlDocument appCast = new XmlDocument();
+                appCast.Load(Constants.SoftwareUpdate_AppCastURL);
+
+                var XmlNode = appCast.SelectSingleNode("/rss").SelectSingleNode("channel").SelectSingleNode("item");
+                var XmlNode_Item_RSS_Enclosure_Attributes = XmlNode.SelectSingleNode("enclosure").Attributes;
+
+                data.AvailableVersion = XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("sparkle:version").Value;
+                downloadNewVersionURL = XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("url").Value;
+                downloadNewVersionSize = int.Parse(XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("length").Value);
+
+
+                if (data.IsAvailableUpdate = IsToUpdate(data.AvailableVersion))
+                {
+//https://stackoverflow.com/questions/299515/c-sharp-linq-to-xml-with-namespace-aware-selecting
+//http://www.programmersheaven.com/discussion/404283/get-all-select-node-names-in-the-document-function
+                    XmlNamespaceManager ns = new XmlNamespaceManager(appCast.NameTable);
+                    ns.AddNamespace("sparkle", "http://schemas.microsoft.com/office/word/2003/wordml");
+                    foreach (XmlNode xn in XmlNode)
+                    {
+                        if (xn.Name == "sparkle:releaseNotesLink")
+                        {
+                            data.AvailableVersionReleaseNotes = GetReleaseNotes(xn.InnerXml);
+                        }
+                    }
+                }
+
+
+                result.Success = JsonConvert.SerializeObject(data);
+                UpdateDatabaseSettings(data.AvailableVersion);
+            }
+            catch (Exception)
+            {
+                result.SetError(QueryCallback.CodeEnum.Error, "Unable to check the software update. Please try again later.");
+            }
+
+
+        }
+
+        private bool IsToUpdate(string newVersionNumber)
+        {
+            int getNumberByIndex(int idx)
+            {
+                int nbr = 1;
+                for (int jdx = 0; jdx < idx; jdx++)
+                {
+                    nbr *= 10;
+                }
+                return nbr;
+            }
+
+            List<int> multipliers = new List<int> { 8, 5, 2, 1 };
+            List<string> nvn = newVersionNumber.Split('.').ToList();
+            List<string> cvn = Constants.CurrentVersion.Split('.').ToList();
+
+            long m = 0;
+            long n = 0;
+
+            for (int i = 0; i < nvn.Count; i++)
+            {
+                n += int.Parse(nvn[i]) * getNumberByIndex(multipliers[i]);
+            }
+
+            for (int i = 0; i < cvn.Count; i++)
+            {
+                m += int.Parse(cvn[i]) * getNumberByIndex(multipliers[i]);
+            }
+
+            return m < n;
+        }
+
+        private string GetReleaseNotes(string url)
+        {
+            string retVal = "";
+            WebClient client = new WebClient();
+            client.Credentials = new NetworkCredential("<FTP_USER>", "<FTP_PASSWORD>");
+
+            try
+            {
+                byte[] data = client.DownloadData(url);
+                retVal = Encoding.UTF8.GetString(data);
+            }
+            catch (WebException)
+            {
+                retVal = "";
+            }
+            return retVal;
+        }
+
+        public void GetCurrentVersionInfo(ref QueryCallback result)
+        {
+            var data = new JsonClassSupport.SoftwareUpdate();
+            try
+            {
+                result.Success = JsonConvert.SerializeObject(data);
+            }
+            catch (Exception)
+            {
+                result.SetError(QueryCallback.CodeEnum.Error, "Unable to read current version datas.");
+            }
+        }
+
+        public void DownloadAndOpenSetup(ref QueryCallback result, ref object payload)
+        {
+            var data = new SoftwareUpdateDownloadStatus();
+
+            ToAbortDownload = false;
+
+            PayloadDownloadProgress = payload;
+
+            new Thread(DownloadAsync).Start();
+
+            try
+            {
+                if (!Directory.Exists(Constants.SoftwareUpdateSetupTempFolder))
+                {
+                    Directory.CreateDirectory(Constants.SoftwareUpdateSetupTempFolder);
+                }
+
+                data.IsDownloading = true;
+                data.Progress = 0;
+                result.Success = JsonConvert.SerializeObject(data);
+            }
+            catch (Exception ex)
+            {
+                data.IsDownloading = false;
+                data.Error = ex.Message ?? "";
+                result.SetError(QueryCallback.CodeEnum.Error,JsonConvert.SerializeObject(data));
+            }
+        }
+
+
+        //https://stackoverflow.com/questions/6129921/download-a-file-from-an-ftp-server-in-c-sharp
+        //https://stackoverflow.com/questions/857955/dynamic-keyword-vs-object-cast
+        private void DownloadAsync()
+        {
+            QueryCallback result = new QueryCallback();
+            SoftwareUpdateDownloadStatus data = new SoftwareUpdateDownloadStatus();
+            data.IsDownloaded = false;
+            data.IsDownloading = true;
+
+            try
+            {
+                if (!Directory.Exists(Constants.SoftwareUpdateSetupTempFolder))
+                {
+                    Directory.CreateDirectory(Constants.SoftwareUpdateSetupTempFolder);
+                }
+
+                int partDownloaded = 0;
+                double currentProgress = 0;
+
+                if (string.IsNullOrEmpty(downloadNewVersionURL))
+                {
+                    CheckUpdate();
+                }
+
+                FtpWebRequest requestFileDownload = (FtpWebRequest)WebRequest.Create(downloadNewVersionURL);
+                requestFileDownload.Credentials = new NetworkCredential("<FTP_USER>", "<FTP_PASSWORD>");
+                requestFileDownload.Method = WebRequestMethods.Ftp.DownloadFile;
+
+                string downloadedFilePath = Path.Combine(Constants.SoftwareUpdateSetupTempFolder, downloadNewVersionURL.Split('/').ToList().LastOrDefault());
+
+                bool AvailableTmpFolderCreationFound = false;
+
+                try
+                {
+                    if (File.Exists(downloadedFilePath))
+                    {
+                        File.Delete(downloadedFilePath);
+                    }
+                }
+                catch (Exception)
+                {
+                    AvailableTmpFolderCreationFound = true;
+                }
+
+                if (AvailableTmpFolderCreationFound)
+                {
+                    int indexFolder = 0;
+                    while (AvailableTmpFolderCreationFound)
+                    {
+                        downloadedFilePath = Path.Combine(Constants.SoftwareUpdateSetupTempFolder, "tmp" + indexFolder, downloadNewVersionURL.Split('/').ToList().LastOrDefault());
+  
+                        if (File.Exists(downloadedFilePath))
+                        {
+                            try
+                            {
+                                File.Delete(downloadedFilePath);
+                            }
+                            catch (Exception)
+                            {
+                            }
+                        }
+
+                        if (!File.Exists(downloadedFilePath))
+                        {
+                            AvailableTmpFolderCreationFound = false;
+                            if (!Directory.Exists(Path.Combine(Constants.SoftwareUpdateSetupTempFolder, "tmp" + indexFolder)))
+                            {
+                                Directory.CreateDirectory(Path.Combine(Constants.SoftwareUpdateSetupTempFolder, "tmp" + indexFolder));
+                            }
+                        }
+
+                        indexFolder++;
+                    }
+                }
+
+
+                using (Stream ftpStream = requestFileDownload.GetResponse().GetResponseStream())
+                using (Stream fileStream = File.Create(downloadedFilePath))
+                {
+                    byte[] buffer = new byte[10240];
+                    int read;
+                    while (!ToAbortDownload && (read = ftpStream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        partDownloaded += read;
+                        fileStream.Write(buffer, 0, read);
+
+                        data.Progress = Math.Round(((double)partDownloaded) / ((double)downloadNewVersionSize) * 100, 0);
+
+                        if (PayloadDownloadProgress != null && currentProgress != data.Progress && data.Progress == currentProgress + 5)
+                        {
+                            result.Success = JsonConvert.SerializeObject(data);
+                            PayloadDownloadProgress.Emit(result);
+                            currentProgress = data.Progress;
+                            Console.WriteLine(string.Format("Downloading setup: {0}%", data.Progress));
+                        }
+
+                    }
+                }
+
+                if (!ToAbortDownload)
+                {
+                    data.IsDownloaded = true;
+                    data.IsDownloading = false;
+                    data.Progress = 100;
+                    result.Success = JsonConvert.SerializeObject(data);
+                    Process.Start(downloadedFilePath);
+
+                    PayloadDownloadProgress.Emit(result);
+
+                } else if (File.Exists(downloadedFilePath))
+                {
+                    File.Delete(downloadedFilePath);
+                }
+            }
+            catch (Exception ex)
+            {
+                data.IsDownloading = false;
+                data.Error = ex.Message ?? "";
+                if (PayloadDownloadProgress != null)
+                {
+                    PayloadDownloadProgress.Emit(JsonConvert.SerializeObject(data));
+                }
+            }
+        }
+
+        internal void AbortDownload()
+        {
+            PayloadDownloadProgress = null;
+            ToAbortDownload = true;
+        }
+
+        private Database DbInstance
+        {
+            get { return Database.GetInstance(); }
+        }
+
+        public void IsAvailableNewVersion(ref QueryCallback result)
+        {
+            var data = new JsonClassSupport.SoftwareUpdate();
+
+            try
+            {
+                string response = "";
+                DbInstance.ExecuteSelectQuery(string.Format("SELECT value FROM settings where key = '{0}'", Constants.SoftwareUpdateAvailableVersionUpdateDbKey), ref response);
+                if (string.IsNullOrWhiteSpace(response))
+                {
+                    data.IsAvailableUpdate = false;
+                } else
+                {
+                    var jROW = JObject.Parse(response);
+                    var jTABLE = jROW.First.First;
+                    var jColumn = jTABLE.First; 
+                    string detectedVersion = jColumn["value"].ToString();
+                    data.IsAvailableUpdate = IsToUpdate(detectedVersion);
+                }
+
+                result.Success = JsonConvert.SerializeObject(data);
+            }
+            catch (Exception)
+            {
+                result.SetError(QueryCallback.CodeEnum.Error, "Unable to read update version data.");
+            }
+        }
+
+
+        private void UpdateDatabaseSettings(string detectedVersion)
+        {
+            DbInstance.ExecuteQuery(string.Format(@"REPLACE INTO settings([key], value) VALUES ('{0}', '{1}');", Constants.SoftwareUpdateAvailableVersionUpdateDbKey, (detectedVersion ?? "").Replace("'", "''"))
+                + string.Format(@"REPLACE INTO settings([key], value) VALUES ('{0}', {1});", Constants.SoftwareUpdateLastCheckUpdateDbKey, DateTime.Now.ToFileTime())
+                );
+        }
+
+
+    }
+}
