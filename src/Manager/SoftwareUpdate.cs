@@ -1,4 +1,5 @@
 using RalviVan.Wrapper.JsonClassSupport;
+using RalviVan.Wrapper.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
