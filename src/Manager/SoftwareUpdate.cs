@@ -297,7 +297,7 @@ namespace RalviVan.Wrapper.Manager
                     data.IsDownloading = false;
                     data.Progress = 100;
                     result.Success = JsonConvert.SerializeObject(data);
-                    Process.Start(downloadedFilePath);
+                    Process.Start(new ProcessStartInfo(downloadedFilePath) { UseShellExecute = true });
 
                     PayloadDownloadProgress.Emit(result);
 
