@@ -40,7 +40,7 @@ namespace RalviVan.Wrapper
                 commands.Add(thread);
             }
             commands.ForEach(thread => thread.Join());
-            //LogManager's thread never ends and reads its queue every 50 ms: let it write the last entries
+            //LogManager's thread reads its queue every 50 ms: let it write the last entries
             Thread.Sleep(200);
             Environment.Exit(0);
         }

@@ -35,6 +35,8 @@ namespace RalviVan.Wrapper.Tests
             JToken rows = Select(wrapper, "SELECT ID, ModelID, Description FROM configurations ORDER BY ID");
             Assert.Equal("[{\"ID\":\"1\",\"ModelID\":\"7\",\"Description\":\"null\"},{\"ID\":\"2\",\"ModelID\":\"7\",\"Description\":\"changed\"}]",
                 rows.ToString(Newtonsoft.Json.Formatting.None));
+            wrapper.Ask("ExecuteQuery", new { query = "UPDATE configurations SET ConfigurationData = '{\"a\": \"b\\c\"}' || char(10) WHERE ID = 1" });
+            Assert.Equal("{\"a\": \"b\\c\"}\n", (string)Select(wrapper, "SELECT ConfigurationData FROM configurations WHERE ID = 1")[0]["ConfigurationData"]);
 
             JToken error = wrapper.Ask("ExecuteSelectQuery", new { query = "SELECT * FROM nothere" });
             Assert.Null((string)error["Success"]);

@@ -12,11 +12,16 @@ namespace RalviVan.Wrapper.Tests
     {
         private const int Password = 4660;
 
-        // The device stand-in of stubs/NfcDevice on the reader: model ID 42, serial number SN123456
+        // The device stand-in of stubs/NfcDevice on the reader: model ID 42 (page DA), serial number SN123456
         private sealed class Device : IDisposable
         {
-            private readonly Process process = Process.Start("dotnet", new[] {
-                Path.Combine(AppContext.BaseDirectory, "NfcDevice.dll"), Password.ToString(), "DA=002A0000", "DC=534E3132", "DD=33343536", "10=11223344" });
+            private readonly Process process;
+
+            public Device(string modelPage = "002A0000")
+            {
+                process = Process.Start("dotnet", new[] {
+                    Path.Combine(AppContext.BaseDirectory, "NfcDevice.dll"), Password.ToString(), "DA=" + modelPage, "DC=534E3132", "DD=33343536", "10=11223344" });
+            }
 
             public void Dispose()
             {
@@ -52,9 +57,17 @@ namespace RalviVan.Wrapper.Tests
         [Fact]
         public void WaitForNFCAnswersModelAndSerialNumber()
         {
-            using var device = new Device();
             using var wrapper = new Wrapper();
-            Assert.Equal("42;SN123456", Success(wrapper.Ask("WaitForNFC")));
+            using (new Device())
+                Assert.Equal("42;SN123456", Success(wrapper.Ask("WaitForNFC")));
+
+            // A device with no model yet goes away while it is awaited
+            using (new Device("00000000"))
+            {
+                wrapper.Send("WaitForNFC");
+                Thread.Sleep(1000);
+            }
+            Assert.Equal("Device unpowered", (string)wrapper.Next("WaitForNFC", 5)["ErrorMessage"]);
         }
 
         [Fact]
@@ -71,14 +84,17 @@ namespace RalviVan.Wrapper.Tests
         [Fact]
         public void ReadNFCWritesItsCommandThenReadsThePages()
         {
-            using var device = new Device();
             using var wrapper = new Wrapper();
-            wrapper.Ask("WaitForNFC");
-            JToken pages = Read(wrapper, new { a = new { page = 0x10, offset = 1, size = 2 }, b = new { page = 0x10, offset = 3, size = 1 } },
-                new { page = 0x20, offset = 5, command = 0x0C, wait = 100 });
-            Assert.Equal(0x2233, (int)pages["a"]["value"]);
-            Assert.Equal(0x44, (int)pages["b"]["value"]);
-            Assert.Equal(0x0C000005, (int)Read(wrapper, new { c = new { page = 0x20, offset = 0, size = 4 } })["c"]["value"]);
+            using (new Device())
+            {
+                wrapper.Ask("WaitForNFC");
+                JToken pages = Read(wrapper, new { a = new { page = 0x10, offset = 1, size = 2 }, b = new { page = 0x10, offset = 3, size = 1 } },
+                    new { page = 0x20, offset = 5, command = 0x0C, wait = 100 });
+                Assert.Equal(0x2233, (int)pages["a"]["value"]);
+                Assert.Equal(0x44, (int)pages["b"]["value"]);
+                Assert.Equal(0x0C000005, (int)Read(wrapper, new { c = new { page = 0x20, offset = 0, size = 4 } })["c"]["value"]);
+            }
+            Assert.Equal("Device unpowered", (string)wrapper.Ask("ReadNFC", new { pagesToRead = new { a = new { page = 0x10, offset = 0, size = 1 } } })["ErrorMessage"]);
         }
 
         [Fact]

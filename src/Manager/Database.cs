@@ -194,7 +194,7 @@ namespace RalviVan.Wrapper.Manager
                     }
                     else if (fieldType == typeof(string))
                     {
-                        result = inputObj.ToString().Replace("\\", "\\\\");
+                        result = Newtonsoft.Json.JsonConvert.ToString(inputObj.ToString())[1..^1];
                     }
                 }
             }
@@ -466,7 +466,7 @@ DROP TABLE settings_backup;
 COMMIT;
 
 UPDATE settings
-SET userLang = 'en' 
+SET value = 'en' 
 WHERE [key] = 'userLang';
 ");
 

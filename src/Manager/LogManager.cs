@@ -22,7 +22,7 @@ namespace RalviVan.Wrapper.Manager
 
             IsDebugMode = true;
             //Start thread per la lettura dalla queue
-            Thread t1 = new Thread(CheckDequeue);
+            Thread t1 = new Thread(CheckDequeue) { IsBackground = true };
             t1.Start();
         }
 

@@ -92,10 +92,16 @@ namespace RalviVan.Wrapper.Manager
             while ((value.Where( x => x != 0x00 )).ToList().Count == 0)
             {
                 value = NFCReaderInstance.Read(0xDA);
+                if (value == null)
+                {
+                    result.SetError(QueryCallback.CodeEnum.ReadCommand, "Device unpowered");
+                    return;
+                }
                 Thread.Sleep(SLEEP_INTERVAL);
                 if (CancelNFCAction)
                 {
                     CancelNFCAction = false;
+                    result.Success = "999";
                     return;
                 }
             }
@@ -161,6 +167,7 @@ namespace RalviVan.Wrapper.Manager
                 catch (Exception ex)
                 {
                     result.SetError(QueryCallback.CodeEnum.ReadCommand, "Unable to execute readCommand. Device may be unpowered");
+                    return;
                 }
             }
 
@@ -171,6 +178,11 @@ namespace RalviVan.Wrapper.Manager
                 PageValue pageValue = data_PagesToRead.Value.ToObject<PageValue>();
                 
                 byte[] value = NFCReaderInstance.Read((byte) pageValue.page);
+                if (value == null)
+                {
+                    result.SetError(QueryCallback.CodeEnum.ReadCommand, "Device unpowered");
+                    return;
+                }
                 int parValue = 0;
                 for (int i = 0; i < pageValue.size; i++)
                 {
@@ -284,6 +296,11 @@ namespace RalviVan.Wrapper.Manager
 
 
             byte[] value = NFCReaderInstance.Read(0xDA);
+            if (value == null)
+            {
+                result.SetError(QueryCallback.CodeEnum.ReadCommand, "Device unpowered");
+                return;
+            }
             int offset = 0;
             int size = 2;
             int parValue = 0;
@@ -367,7 +384,7 @@ namespace RalviVan.Wrapper.Manager
                 Thread.Sleep(2000);
 
                 byte[] lockValue = NFCReaderInstance.Read(0xFF);
-                if (lockValue[0] == 0x00 && lockValue[1] == 0x00)
+                if (lockValue != null && lockValue[0] == 0x00 && lockValue[1] == 0x00)
                 {
                     result.Success = "Writing successful";
                 }

@@ -111,7 +111,7 @@ namespace RalviVan.Wrapper.Manager
                 return nbr;
             }
 
-            List<int> multipliers = new List<int> { 8, 5, 2, 1 };
+            List<int> multipliers = new List<int> { 9, 6, 3, 0 };
             List<string> nvn = newVersionNumber.Split('.').ToList();
             List<string> cvn = Constants.CurrentVersion.Split('.').ToList();
 
@@ -120,12 +120,12 @@ namespace RalviVan.Wrapper.Manager
 
             for (int i = 0; i < nvn.Count; i++)
             {
-                n += int.Parse(nvn[i]) * getNumberByIndex(multipliers[i]);
+                n += long.Parse(nvn[i]) * getNumberByIndex(multipliers[i]);
             }
 
             for (int i = 0; i < cvn.Count; i++)
             {
-                m += int.Parse(cvn[i]) * getNumberByIndex(multipliers[i]);
+                m += long.Parse(cvn[i]) * getNumberByIndex(multipliers[i]);
             }
 
             return m < n;
@@ -134,7 +134,7 @@ namespace RalviVan.Wrapper.Manager
         private string GetReleaseNotes(string url)
         {
             string retVal = "";
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
             client.Credentials = new NetworkCredential("<FTP_USER>", "<FTP_PASSWORD>");
 
             try
@@ -280,10 +280,11 @@ namespace RalviVan.Wrapper.Manager
 
                         data.Progress = Math.Round(((double)partDownloaded) / ((double)downloadNewVersionSize) * 100, 0);
 
-                        if (PayloadDownloadProgress != null && currentProgress != data.Progress && data.Progress == currentProgress + 5)
+                        dynamic progress = PayloadDownloadProgress;
+                        if (progress != null && currentProgress != data.Progress && data.Progress >= currentProgress + 5)
                         {
                             result.Success = JsonConvert.SerializeObject(data);
-                            PayloadDownloadProgress.Emit(result);
+                            progress.Emit(result);
                             currentProgress = data.Progress;
                             Console.WriteLine(string.Format("Downloading setup: {0}%", data.Progress));
                         }
