@@ -68,7 +68,6 @@ namespace RalviVan.Wrapper.Manager
                 return;
             }
             //Select the default reader
-            String firstInList = readers[0];
             //Non ci sono letture in execuzioe quindi posso aggiornare nuovamente il reader
             if (GetCurrentReader() == null)
                 SelectDefaultReader();
@@ -88,10 +87,10 @@ namespace RalviVan.Wrapper.Manager
                 }
             }
 
-            byte[] value = new[] { (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00 };
+            byte[] value = new byte[] { 0x00, 0x00, 0x00, 0x00 };
             while ((value.Where( x => x != 0x00 )).ToList().Count == 0)
             {
-                value = NFCReaderInstance.Read(0xDA);
+                value = NFCReaderInstance.Read((byte)NFC_ADDRESS.modelId);
                 if (value == null)
                 {
                     result.SetError(QueryCallback.CodeEnum.ReadCommand, "Device unpowered");
@@ -107,12 +106,12 @@ namespace RalviVan.Wrapper.Manager
             }
             int modelID = (value[0] << 8) | value[1];
             String serialNumber = "";
-            value = NFCReaderInstance.Read(0xDC);
+            value = NFCReaderInstance.Read((byte)NFC_ADDRESS.serialNumber_part1);
             for (int i = 0; i < 4; i++)
             {
                 serialNumber += ((char) value[i]).ToString();
             }
-            value = NFCReaderInstance.Read(0xDD);
+            value = NFCReaderInstance.Read((byte)NFC_ADDRESS.serialNumber_part2);
             for (int i = 0; i < 4; i++)
             {
                 serialNumber += ((char) value[i]).ToString();
@@ -237,11 +236,11 @@ namespace RalviVan.Wrapper.Manager
             try
             {
                 // WRITE TO PAGE LOCK (0xFF)
-                NFCReaderInstance.Write(0xFF, command);
+                NFCReaderInstance.Write((byte)NFC_ADDRESS.deviceLock, command);
                 Thread.Sleep(1000);
 
                 // READ FROM PAGE LOCK (0xFF)
-                byte[] value = NFCReaderInstance.Read(0xFF);
+                byte[] value = NFCReaderInstance.Read((byte)NFC_ADDRESS.deviceLock);
 
                 // DEVICE UNPOWERED
                 if (value == null)
@@ -275,7 +274,6 @@ namespace RalviVan.Wrapper.Manager
                 return;
             }
             //Select the default reader
-            String firstInList = readers[0];
             //Non ci sono letture in execuzioe quindi posso aggiornare nuovamente il reader
             if (GetCurrentReader() == null)
                 SelectDefaultReader();
@@ -295,7 +293,7 @@ namespace RalviVan.Wrapper.Manager
             }
 
 
-            byte[] value = NFCReaderInstance.Read(0xDA);
+            byte[] value = NFCReaderInstance.Read((byte)NFC_ADDRESS.modelId);
             if (value == null)
             {
                 result.SetError(QueryCallback.CodeEnum.ReadCommand, "Device unpowered");
@@ -333,9 +331,9 @@ namespace RalviVan.Wrapper.Manager
                 }
 
                 Dictionary<int, byte[]> pages = new Dictionary<int, byte[]>();
-                foreach (var data_PagesToRead in data.pagesToWrite)
+                foreach (var data_PagesToWrite in data.pagesToWrite)
                 {
-                    PageValue pageValue = data_PagesToRead.Value.ToObject<PageValue>();
+                    PageValue pageValue = data_PagesToWrite.Value.ToObject<PageValue>();
 
                     if (!pages.ContainsKey(pageValue.page))
                     {
@@ -360,7 +358,7 @@ namespace RalviVan.Wrapper.Manager
 
                 try
                 {
-                    if (NFCReaderInstance.Read(255) == null)
+                    if (NFCReaderInstance.Read((byte)NFC_ADDRESS.deviceLock) == null)
                     {
                         // SOMETIMES READ DOESN'T RETURN, BUT WRITE IS SUCCESSFUL
                         result.Success = "Writing successful";
@@ -380,10 +378,10 @@ namespace RalviVan.Wrapper.Manager
                 command[1] = 0x00;
                 command[2] = 0x00;
                 command[3] = 0x00;
-                NFCReaderInstance.Write(0xFF, command);
+                NFCReaderInstance.Write((byte)NFC_ADDRESS.deviceLock, command);
                 Thread.Sleep(2000);
 
-                byte[] lockValue = NFCReaderInstance.Read(0xFF);
+                byte[] lockValue = NFCReaderInstance.Read((byte)NFC_ADDRESS.deviceLock);
                 if (lockValue != null && lockValue[0] == 0x00 && lockValue[1] == 0x00)
                 {
                     result.Success = "Writing successful";
