@@ -64,8 +64,8 @@ namespace RalviVan.Wrapper.Manager
                 XmlDocument appCast = new XmlDocument();
                 appCast.Load(Constants.SoftwareUpdate_AppCastURL);
 
-                var XmlNode = appCast.SelectSingleNode("/rss").SelectSingleNode("channel").SelectSingleNode("item");
-                var XmlNode_Item_RSS_Enclosure_Attributes = XmlNode.SelectSingleNode("enclosure").Attributes;
+                var XmlNode_Item = appCast.SelectSingleNode("/rss").SelectSingleNode("channel").SelectSingleNode("item");
+                var XmlNode_Item_RSS_Enclosure_Attributes = XmlNode_Item.SelectSingleNode("enclosure").Attributes;
 
                 data.AvailableVersion = XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("sparkle:version").Value;
                 downloadNewVersionURL = XmlNode_Item_RSS_Enclosure_Attributes.GetNamedItem("url").Value;
@@ -74,11 +74,7 @@ namespace RalviVan.Wrapper.Manager
 
                 if (data.IsAvailableUpdate = IsToUpdate(data.AvailableVersion))
                 {
-//https://stackoverflow.com/questions/299515/c-sharp-linq-to-xml-with-namespace-aware-selecting
-//http://www.programmersheaven.com/discussion/404283/get-all-select-node-names-in-the-document-function
-                    XmlNamespaceManager ns = new XmlNamespaceManager(appCast.NameTable);
-                    ns.AddNamespace("sparkle", "http://schemas.microsoft.com/office/word/2003/wordml");
-                    foreach (XmlNode xn in XmlNode)
+                    foreach (XmlNode xn in XmlNode_Item)
                     {
                         if (xn.Name == "sparkle:releaseNotesLink")
                         {
@@ -101,7 +97,7 @@ namespace RalviVan.Wrapper.Manager
 
         private bool IsToUpdate(string newVersionNumber)
         {
-            int getNumberByIndex(int idx)
+            int powerOfTen(int idx)
             {
                 int nbr = 1;
                 for (int jdx = 0; jdx < idx; jdx++)
@@ -111,21 +107,21 @@ namespace RalviVan.Wrapper.Manager
                 return nbr;
             }
 
-            List<int> multipliers = new List<int> { 9, 6, 3, 0 };
-            List<string> nvn = newVersionNumber.Split('.').ToList();
-            List<string> cvn = Constants.CurrentVersion.Split('.').ToList();
+            List<int> exponents = new List<int> { 9, 6, 3, 0 };
+            List<string> newVersionNumbers = newVersionNumber.Split('.').ToList();
+            List<string> currentVersionNumbers = Constants.CurrentVersion.Split('.').ToList();
 
             long m = 0;
             long n = 0;
 
-            for (int i = 0; i < nvn.Count; i++)
+            for (int i = 0; i < newVersionNumbers.Count; i++)
             {
-                n += long.Parse(nvn[i]) * getNumberByIndex(multipliers[i]);
+                n += long.Parse(newVersionNumbers[i]) * powerOfTen(exponents[i]);
             }
 
-            for (int i = 0; i < cvn.Count; i++)
+            for (int i = 0; i < currentVersionNumbers.Count; i++)
             {
-                m += long.Parse(cvn[i]) * getNumberByIndex(multipliers[i]);
+                m += long.Parse(currentVersionNumbers[i]) * powerOfTen(exponents[i]);
             }
 
             return m < n;
@@ -278,7 +274,7 @@ namespace RalviVan.Wrapper.Manager
                         partDownloaded += read;
                         fileStream.Write(buffer, 0, read);
 
-                        data.Progress = Math.Round(((double)partDownloaded) / ((double)downloadNewVersionSize) * 100, 0);
+                        data.Progress = Math.Round((double)partDownloaded / downloadNewVersionSize * 100, 0);
 
                         dynamic progress = PayloadDownloadProgress;
                         if (progress != null && currentProgress != data.Progress && data.Progress >= currentProgress + 5)
@@ -342,10 +338,10 @@ namespace RalviVan.Wrapper.Manager
                     data.IsAvailableUpdate = false;
                 } else
                 {
-                    var jROW = JObject.Parse(response);
-                    var jTABLE = jROW.First.First;
-                    var jColumn = jTABLE.First; 
-                    string detectedVersion = jColumn["value"].ToString();
+                    var jResults = JObject.Parse(response);
+                    var jRows = jResults.First.First;
+                    var jRow = jRows.First; 
+                    string detectedVersion = jRow["value"].ToString();
                     data.IsAvailableUpdate = IsToUpdate(detectedVersion);
                 }
 
