@@ -186,7 +186,6 @@ namespace RalviVan.Wrapper.Manager
                     else if (fieldType == typeof(int) ||
                          fieldType == typeof(short) ||
                          fieldType == typeof(long) ||
-                         fieldType == typeof(int) ||
                          fieldType == typeof(float) ||
                          fieldType == typeof(double))
                     {
