@@ -163,7 +163,7 @@ namespace RalviVan.Wrapper.Manager
                         data.readCommand.wait = 1000;
                     Thread.Sleep(data.readCommand.wait);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     result.SetError(QueryCallback.CodeEnum.ReadCommand, "Unable to execute readCommand. Device may be unpowered");
                     return;
@@ -258,7 +258,7 @@ namespace RalviVan.Wrapper.Manager
                     result.SetError(QueryCallback.CodeEnum.CodeError, "Wrong code!");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 result.SetError(QueryCallback.CodeEnum.ReadCommand, "Device unpowered");
             }
@@ -365,7 +365,7 @@ namespace RalviVan.Wrapper.Manager
                         return;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     result.Success = "Writing successful";
                     return;
@@ -391,13 +391,13 @@ namespace RalviVan.Wrapper.Manager
                     result.SetError(QueryCallback.CodeEnum.GenericError, "Load parameters failed!");
                 }
             }
-            catch (NullReferenceException e)
+            catch (NullReferenceException)
             {
                 result.SetError(QueryCallback.CodeEnum.Locked, "Device is locked");
                 return;
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 result.SetError(QueryCallback.CodeEnum.GenericError, "Error writing pages");
                 return;
